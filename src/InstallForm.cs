@@ -101,7 +101,6 @@ public class InstallForm : Form
         ClientSize = new(552, 408);
         Controls.Add(_status);
         Controls.Add(_info);
-        _site.PlaceholderText = "e.g. 17759";
         // The last site used fills the box only when the startup entries gave none.
         if (_site.Text.Length == 0) _site.Text = UpdaterState.LastSite;
         SyncStartChoices();

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http;
 using System.IO.Compression;
 
 namespace MyHotel.Updater;
@@ -230,8 +231,8 @@ internal static class Installer
     /// install root; false when the running copy already is that file.</summary>
     public static bool CopySelfToRoot()
     {
-        // ProcessPath can be null; the launcher name next to the app base is then assumed.
-        string? self = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "MyHotelLauncher.exe");
+        // ExecutablePath can be null; the launcher name next to the app base is then assumed.
+        string? self = Application.ExecutablePath ?? Path.Combine(AppContext.BaseDirectory, "MyHotelLauncher.exe");
         // Running from the installed launcher itself: copying a file onto itself would fail.
         if (string.Equals(Path.GetFullPath(self), Path.GetFullPath(UpdaterState.LauncherPath), StringComparison.OrdinalIgnoreCase))
             return false;

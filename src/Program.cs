@@ -45,7 +45,7 @@ internal static class Program
         // When started from somewhere other than the fixed launcher path with no arguments,
         // also run setup.
         bool startedElsewhere = argList.Count == 0 && !string.Equals(
-            Path.GetFullPath(Environment.ProcessPath ?? ""), Path.GetFullPath(UpdaterState.LauncherPath),
+            Path.GetFullPath(Application.ExecutablePath ?? ""), Path.GetFullPath(UpdaterState.LauncherPath),
             StringComparison.OrdinalIgnoreCase);
         if (installedHereAlready && (setupMode || startedElsewhere))
         {

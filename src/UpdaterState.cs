@@ -60,7 +60,7 @@ public static class UpdaterState
     /// </summary>
     public static string GoingBackTo { get => Read("goingback.txt"); set => Write("goingback.txt", value); }
 
-    /// <summary>Where the newest version was last heard from.</summary>
+    /// <summary>The hotel site id last saved with a startup entry; the install window offers it again.</summary>
     public static string LastSite { get => Read("lastsite.txt"); set => Write("lastsite.txt", value); }
 
     /// <summary>
