@@ -153,8 +153,9 @@ public class InstallForm : Form
     }
 
     /// <summary>The update servers, tried in order: the next one when a server
-    /// does not answer.</summary>
-    private static readonly string[] Hosts = { "https://cdn.updates.example/", "https://www.updates.example/" };
+    /// does not answer. MYHOTEL_UPDATE_SERVER, when set, names the one to use instead.</summary>
+    private static readonly string[] Hosts = Environment.GetEnvironmentVariable("MYHOTEL_UPDATE_SERVER") is { Length: > 0 } server
+        ? new[] { server } : new[] { "https://cdn.updates.example/", "https://www.updates.example/" };
 
     private async Task FindLatest()
     {
