@@ -1,4 +1,7 @@
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
+using MyHotel.Updater;
 using Xunit;
 
 /// <summary>One test a job of shared/JOBS.md: the built launcher run under Mono as its users run it.</summary>
@@ -6,7 +9,7 @@ public class JobsTests
 {
     private const string Click = "mousemove --window {0} {1} {2} click 1";
     private static string At(int x, int y) => Click.Replace("{1}", x.ToString()).Replace("{2}", y.ToString());
-    private static readonly string Main = At(34, 154), Kiosk = At(34, 176), Site = At(300, 223), Link = At(276, 314), Install = At(417, 381);
+    internal static readonly string Main = At(34, 154), Kiosk = At(34, 176), Site = At(300, 223), Link = At(276, 314), Install = At(417, 381);
 
     /// <summary>Whether the file holds the text, in the one-byte or the Unicode form.</summary>
     private static bool Holds(string file, string text)
@@ -14,6 +17,50 @@ public class JobsTests
         var bytes = Encoding.GetEncoding(28591);
         string all = bytes.GetString(File.ReadAllBytes(file));
         return all.Contains(bytes.GetString(Encoding.UTF8.GetBytes(text))) || all.Contains(bytes.GetString(Encoding.Unicode.GetBytes(text)));
+    }
+
+    [Fact]
+    public void InstallWindowListsTheNewestStableAndThePilotsFromTheUpdateServer()
+    {
+        Environment.SetEnvironmentVariable("MYHOTEL_UPDATE_SERVER", UpdateServer.Url);
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using var form = new InstallForm();
+        var list = (ComboBox)typeof(InstallForm).GetField("_version", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+        form.Show();
+        for (var until = DateTime.Now.AddSeconds(30); list.Items.Count < 2 && DateTime.Now < until; Thread.Sleep(50))
+            Application.DoEvents();
+        Assert.Equal(new[] { "MyHotelApp 4.2.0.0 (newest stable version, recommended)",
+                             "Pilot 4.3.0.0 (test version, needs a pilot code): The new room plan." },
+                     list.Items.Cast<object>().Select(i => i.ToString()));
+    }
+
+    [Fact]
+    public void FirstStartInstallsTheNewestStableFromTheUpdateServerAndStartsIt()
+    {
+        using var user = new User();
+        var p = user.Start(null);
+        User.Answer(p, "Install MyHotelApp", Install);
+        User.Answer(p, "MyHotelApp installed");
+        Assert.Equal(0, User.Exit(p));
+        Assert.Contains("started:", user.Started("4.2.0.0"));
+        Assert.Contains("installed 4.2.0.0 from " + Path.GetTempPath(), user.State("updater.log"));
+        Assert.True(File.Exists(user.Desktop));
+    }
+
+    [Fact]
+    public void ADamagedDownloadOrAnExpiredLinkInstallsNothing()
+    {
+        using var user = new User();
+        var p = user.Start(null, "install");
+        User.Answer(p, "Install MyHotelApp", Link + " key shift+Tab Down Return");   // the pilot
+        User.Answer(p, "Install MyHotelApp", windows: 2);   // "Install pilot 4.3.0.0?" OK
+        Assert.True(User.Until(() => user.State("updater.log").Contains("install failed: the download is damaged")));
+        User.Answer(p, "Install MyHotelApp", Link + " type " + UpdateServer.Url + "expired.zip");
+        User.Answer(p, "Install MyHotelApp", Install);
+        Assert.True(User.Until(() => user.State("updater.log").Contains("install failed: the install link has expired")));
+        Assert.Equal("", user.State("current.txt"));
+        User.Answer(p, "Install MyHotelApp", "key --window {0} Escape");
+        Assert.Equal(1, User.Exit(p));
     }
 
     [Fact]
@@ -25,12 +72,12 @@ public class JobsTests
         User.Answer(p, "Install MyHotelApp", Install);
         User.Answer(p, "Install MyHotelApp", windows: 2);   // "Enter the hotel's site id"
         Assert.Equal("", user.State("current.txt"));
-        User.Answer(p, "Install MyHotelApp", Site + " type --window {0} 17759");
-        User.Answer(p, "Install MyHotelApp", Link + " type --window {0} " + user.Zip());
+        User.Answer(p, "Install MyHotelApp", Site + " type 17759");
+        User.Answer(p, "Install MyHotelApp", Link + " type " + user.Zip());
         User.Answer(p, "Install MyHotelApp", Install);
         User.Answer(p, "MyHotelApp installed");
         Assert.Equal(0, User.Exit(p));
-        Assert.Equal("4.2.0.0", user.State("current.txt"));
+        Assert.Contains("installed 4.2.0.0 from " + user.Zip(), user.State("updater.log"));
         Assert.Contains("name=\"MyHotelApp --mode kiosk --site 17759\"", user.Registry("run"));
     }
 
@@ -148,8 +195,7 @@ public class JobsTests
         var p = user.Start(user.Launcher);
         User.Answer(p, "MyHotelApp");   // Yes
         Assert.Equal(0, User.Exit(p));
-        for (int i = 0; i < 100 && Directory.Exists(old); i++) Thread.Sleep(100);
-        Assert.False(Directory.Exists(old));
+        Assert.True(User.Until(() => !Directory.Exists(old)));
         Assert.True(Directory.Exists(Path.Combine(old, "..", "myhotelapp")));
     }
 }

@@ -18,9 +18,16 @@ internal sealed class User : IDisposable
     public string Desktop => Path.Combine(Home, "Desktop", "MyHotelApp.lnk");
     public string StartMenu => Path.Combine(Home, ".config", "Microsoft", "Windows", "Start Menu", "Programs", "MyHotelApp.lnk");
 
+    private readonly List<Process> _started = new();
+
     public User() => Directory.CreateDirectory(Home);
 
-    public void Dispose() { try { Directory.Delete(Home, true); } catch { } }
+    /// <summary>A launcher left with a window open by a failed test is ended with it.</summary>
+    public void Dispose()
+    {
+        foreach (var p in _started) try { if (!p.HasExited) p.Kill(); } catch { }
+        try { Directory.Delete(Home, true); } catch { }
+    }
 
     /// <summary>Starts a launcher (the built one unless named) with these arguments.</summary>
     public Process Start(string? launcher, params string[] args)
@@ -30,8 +37,10 @@ internal sealed class User : IDisposable
         psi.EnvironmentVariables["HOME"] = Home;
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+        psi.EnvironmentVariables["MYHOTEL_UPDATE_SERVER"] = UpdateServer.Url;
         psi.EnvironmentVariables["PATH"] = Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-        return Process.Start(psi)!;
+        _started.Add(Process.Start(psi)!);
+        return _started.Last();
     }
 
     /// <summary>Waits for the launcher to end on its own, and gives its exit code.</summary>
@@ -65,15 +74,24 @@ internal sealed class User : IDisposable
         return output;
     }
 
-    /// <summary>A zip of the front desk stand-in, as a release is shipped.</summary>
-    public string Zip()
+    /// <summary>A zip of the front desk stand-in, as a release is shipped, in this user's HOME.</summary>
+    public string Zip() => ZipIn(Home);
+
+    public static string ZipIn(string folder)
     {
-        string folder = Path.Combine(Home, "release"), zip = Path.Combine(Home, "release.zip");
+        string release = Path.Combine(folder, "release"), zip = Path.Combine(folder, "release.zip");
         if (File.Exists(zip)) return zip;
-        Directory.CreateDirectory(folder);
-        File.Copy(Path.Combine(Bin, "MyHotelFrontdesk.exe"), Path.Combine(folder, "MyHotelFrontdesk.exe"));
-        ZipFile.CreateFromDirectory(folder, zip);
+        Directory.CreateDirectory(release);
+        File.Copy(Path.Combine(Bin, "MyHotelFrontdesk.exe"), Path.Combine(release, "MyHotelFrontdesk.exe"));
+        ZipFile.CreateFromDirectory(release, zip);
         return zip;
+    }
+
+    /// <summary>Waits up to ten seconds for what a started program does.</summary>
+    public static bool Until(Func<bool> done)
+    {
+        for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+        return done();
     }
 
     /// <summary>`MyHotelLauncher.exe install &lt;zip&gt;` with these startup entries, its report closed.</summary>
@@ -99,8 +117,7 @@ internal sealed class User : IDisposable
     public string Started(string version)
     {
         string file = Path.Combine(Root, "versions", version, "started.txt");
-        for (int i = 0; i < 100 && !File.Exists(file); i++) Thread.Sleep(100);
-        return File.Exists(file) ? File.ReadAllText(file).Trim() : "";
+        return Until(() => File.Exists(file)) ? File.ReadAllText(file).Trim() : "";
     }
 
     /// <summary>A key of Mono's registry for this user (below ...\CurrentVersion) as its XML, "" when none.</summary>
