@@ -1,6 +1,6 @@
 using System.Diagnostics;
-using System.Net.Http;
 using System.IO.Compression;
+using System.Net.Http;
 
 namespace MyHotel.Updater;
 

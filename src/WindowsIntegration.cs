@@ -78,7 +78,8 @@ internal static class WindowsIntegration
             main |= arguments.Length == 0;
             kiosk |= arguments.Contains("--mode kiosk");
             sync |= arguments.Contains("--mode sync");
-            if (SiteOf(arguments).Length > 0) site = SiteOf(arguments);
+            string siteHere = SiteOf(arguments);
+            if (siteHere.Length > 0) site = siteHere;
         }
     }
 
