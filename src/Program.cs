@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -182,7 +183,8 @@ internal static class Program
         // An empty argument becomes "" so it is not lost when the arguments are joined.
         if (string.IsNullOrEmpty(arg)) return "\"\"";
         if (arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return arg;
-        // Only embedded quotes are escaped; backslashes are left as they are.
-        return "\"" + arg.Replace("\"", "\\\"") + "\"";
+        // Embedded quotes are escaped, and backslashes just before a quote or the closing one are
+        // doubled so they stay backslashes; others are left as they are.
+        return "\"" + Regex.Replace(arg, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
     }
 }
