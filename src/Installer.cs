@@ -67,7 +67,7 @@ internal static class Installer
 
     /// <summary>Installs from a .zip, a folder already on the disk, or a web address
     /// pointing at the .zip: that is downloaded to a temporary file, checked against
-    /// the given SHA-256 when there is one, installed, and removed again. Progress
+    /// the given SHA-256 (with none, only over https), installed, and removed again. Progress
     /// reports percent (-1 until the total size is known).</summary>
     public static string InstallFrom(string source, IList<string> startups, string? sha256,
         Action<int>? progress, bool replaceStartup = false)
@@ -78,13 +78,16 @@ internal static class Installer
         if (source.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
             || source.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
+            // With no fingerprint to check it against, only a download over https is trusted.
+            if (string.IsNullOrEmpty(sha256) && !source.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("a link with no fingerprint must start with https://");
             // Ticks in the name keep two installs running at the same time from sharing one
             // temporary file.
             string zip = Path.Combine(Path.GetTempPath(), "MyHotelApp-install-" + DateTime.Now.Ticks + ".zip");
             try
             {
                 Download(source, zip, progress);
-                // With no fingerprint given, the download is installed unchecked; the comparison
+                // With no fingerprint given, the https download is installed as it came; the comparison
                 // ignores case because the hash is written in lower-case hex.
                 if (!string.IsNullOrEmpty(sha256)
                     && !Sha256Of(zip).Equals(sha256, StringComparison.OrdinalIgnoreCase))
@@ -166,7 +169,10 @@ internal static class Installer
         string? exeFile = Directory.GetFiles(work, "MyHotelFrontdesk.exe", SearchOption.AllDirectories)
             .OrderBy(p => p.Length).FirstOrDefault();
         if (exeFile == null)
+        {
+            try { Directory.Delete(work, recursive: true); } catch { /* installer leftovers are harmless */ }
             throw new FileNotFoundException("MyHotelFrontdesk.exe is not in " + source);
+        }
         string folder = Path.GetDirectoryName(exeFile)!;
         string? version = FileVersionInfo.GetVersionInfo(exeFile).FileVersion;
         if (string.IsNullOrWhiteSpace(version))

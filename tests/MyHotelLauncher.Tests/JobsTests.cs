@@ -48,7 +48,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void ADamagedDownloadOrAnExpiredLinkInstallsNothing()
+    public void ADamagedDownloadAPlainHttpLinkOrAnExpiredLinkInstallsNothing()
     {
         using var user = new User();
         var p = user.Start(null, "install");
@@ -57,10 +57,12 @@ public class JobsTests
         Assert.True(User.Until(() => user.State("updater.log").Contains("install failed: the download is damaged")));
         User.Answer(p, "Install MyHotelApp", Link + " type " + UpdateServer.Url + "expired.zip");
         User.Answer(p, "Install MyHotelApp", Install);
-        Assert.True(User.Until(() => user.State("updater.log").Contains("install failed: the install link has expired")));
+        Assert.True(User.Until(() => user.State("updater.log").Contains("install failed: a link with no fingerprint must start with https://")));
         Assert.Equal("", user.State("current.txt"));
         User.Answer(p, "Install MyHotelApp", "key --window {0} Escape");
         Assert.Equal(1, User.Exit(p));
+        var expired = Assert.Throws<InvalidOperationException>(() => Installer.InstallFrom(UpdateServer.Url + "expired.zip", new List<string>(), "0", null));
+        Assert.StartsWith("the install link has expired", expired.Message);
     }
 
     [Fact]
@@ -96,9 +98,13 @@ public class JobsTests
         Assert.Contains("name=\"MyHotelApp\"", run);
         Assert.Equal("17759", user.State("lastsite.txt"));
 
-        var p = user.Start(null, "install", Path.Combine(user.Home, "nothing.zip"));
-        User.Answer(p, "MyHotelApp");   // "Not installed: ..."
-        Assert.Equal(1, User.Exit(p));
+        foreach (string nothing in new[] { Path.Combine(user.Home, "nothing.zip"), UpdateServer.Url + "releases/frontdesk/latest.zip" })
+        {
+            var p = user.Start(null, "install", nothing);
+            User.Answer(p, "MyHotelApp");   // "Not installed: ..."
+            Assert.Equal(1, User.Exit(p));
+        }
+        Assert.Contains("install failed: a link with no fingerprint must start with https://", user.State("updater.log"));
     }
 
     [Fact]
