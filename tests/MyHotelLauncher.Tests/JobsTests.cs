@@ -29,9 +29,11 @@ public class JobsTests
         form.Show();
         for (var until = DateTime.Now.AddSeconds(30); list.Items.Count < 2 && DateTime.Now < until; Thread.Sleep(50))
             Application.DoEvents();
+        var items = list.Items.Cast<object>().Select(i => i.ToString()).ToList();
+        form.Close();
+        Application.DoEvents();   // its window leaves the screen now, not when the tests end
         Assert.Equal(new[] { "MyHotelApp 4.2.0.0 (newest stable version, recommended)",
-                             "Pilot 4.3.0.0 (test version, needs a pilot code): The new room plan." },
-                     list.Items.Cast<object>().Select(i => i.ToString()));
+                             "Pilot 4.3.0.0 (test version, needs a pilot code): The new room plan." }, items);
     }
 
     [Fact]
