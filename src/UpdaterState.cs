@@ -29,18 +29,18 @@ public static class UpdaterState
     /// <summary>Fixed name, so shortcuts can point here forever.</summary>
     public static string LauncherPath => Path.Combine(Root, LauncherExe);
 
-    private static string F(string name) => Path.Combine(Root, name);
+    private static string StateFile(string name) => Path.Combine(Root, name);
     private static string Read(string name)
     {
         // A missing or unreadable file reads as empty, and callers treat empty as "not set".
-        try { return File.Exists(F(name)) ? File.ReadAllText(F(name)).Trim() : ""; } catch { return ""; }
+        try { return File.Exists(StateFile(name)) ? File.ReadAllText(StateFile(name)).Trim() : ""; } catch { return ""; }
     }
     private static void Write(string name, string value)
     {
         Directory.CreateDirectory(Root);
         // Setting a value to empty or null deletes the file, which reads back as empty.
-        if (string.IsNullOrEmpty(value)) { try { File.Delete(F(name)); } catch { } return; }
-        File.WriteAllText(F(name), value);
+        if (string.IsNullOrEmpty(value)) { try { File.Delete(StateFile(name)); } catch { } return; }
+        File.WriteAllText(StateFile(name), value);
     }
 
     /// <summary>The version currently in service.</summary>
@@ -162,7 +162,7 @@ public static class UpdaterState
             Directory.CreateDirectory(Root);
             // One line of UTC ticks is appended per crash; the file is kept per version and never
             // cleared here.
-            File.AppendAllText(F("crashes_" + version + ".txt"), DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture) + Environment.NewLine);
+            File.AppendAllText(StateFile("crashes_" + version + ".txt"), DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture) + Environment.NewLine);
         }
         catch { }
     }
@@ -171,7 +171,7 @@ public static class UpdaterState
     {
         try
         {
-            var p = F("crashes_" + version + ".txt");
+            var p = StateFile("crashes_" + version + ".txt");
             if (!File.Exists(p)) return 0;
             var since = sinceUtc.Ticks;
             // Only crashes at or after the trial start count, so crashes from an earlier trial of
@@ -207,7 +207,7 @@ public static class UpdaterState
         Current = older; Previous = ""; Pending = ""; Write("trial.txt", "");
         // Blocks the broken version so it is not put on again.
         Block(broken);
-        try { File.AppendAllText(F("rollback.txt"), DateTime.UtcNow.ToString("u") + "|" + broken + "|" + older + "|" + reason + Environment.NewLine); } catch { }
+        try { File.AppendAllText(StateFile("rollback.txt"), DateTime.UtcNow.ToString("u") + "|" + broken + "|" + older + "|" + reason + Environment.NewLine); } catch { }
         Log("rolled back " + broken + " -> " + older + ": " + reason);
         return older;
     }
@@ -215,7 +215,7 @@ public static class UpdaterState
     /// <summary>When the last roll back happened, for the notice; empty when it never happened.</summary>
     public static string LastRollBack
     {
-        get { try { var p = F("rollback.txt"); return File.Exists(p) ? (File.ReadAllLines(p).LastOrDefault(l => l.Trim().Length > 0) ?? "") : ""; } catch { return ""; } }
+        get { try { var p = StateFile("rollback.txt"); return File.Exists(p) ? (File.ReadAllLines(p).LastOrDefault(l => l.Trim().Length > 0) ?? "") : ""; } catch { return ""; } }
     }
 
     // --- versions never to put on ---------------------------------------------------------
@@ -293,7 +293,7 @@ public static class UpdaterState
         try
         {
             Directory.CreateDirectory(Root);
-            var p = F("updater.log");
+            var p = StateFile("updater.log");
             // Past about 1 MB the log is deleted and starts over, not trimmed.
             if (File.Exists(p) && new FileInfo(p).Length > 1000000) File.Delete(p);
             // Local time with the machine name, so logs from several machines can be told apart.
