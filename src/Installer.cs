@@ -166,12 +166,12 @@ internal static class Installer
             throw new FileNotFoundException("not a zip or folder: " + source);
         }
         // Find the folder that really holds the executable (the zip may nest it).
-        string? exeFile = Directory.GetFiles(work, "MyHotelFrontdesk.exe", SearchOption.AllDirectories)
+        string? exeFile = Directory.GetFiles(work, UpdaterState.AppExe, SearchOption.AllDirectories)
             .OrderBy(p => p.Length).FirstOrDefault();
         if (exeFile == null)
         {
             try { Directory.Delete(work, recursive: true); } catch { /* installer leftovers are harmless */ }
-            throw new FileNotFoundException("MyHotelFrontdesk.exe is not in " + source);
+            throw new FileNotFoundException(UpdaterState.AppExe + " is not in " + source);
         }
         string folder = Path.GetDirectoryName(exeFile)!;
         string? version = FileVersionInfo.GetVersionInfo(exeFile).FileVersion;
@@ -238,7 +238,7 @@ internal static class Installer
     public static bool CopySelfToRoot()
     {
         // ExecutablePath can be null; the launcher name next to the app base is then assumed.
-        string? self = Application.ExecutablePath ?? Path.Combine(AppContext.BaseDirectory, "MyHotelLauncher.exe");
+        string? self = Application.ExecutablePath ?? Path.Combine(AppContext.BaseDirectory, UpdaterState.LauncherExe);
         // Running from the installed launcher itself: copying a file onto itself would fail.
         if (string.Equals(Path.GetFullPath(self), Path.GetFullPath(UpdaterState.LauncherPath), StringComparison.OrdinalIgnoreCase))
             return false;

@@ -62,7 +62,7 @@ internal static class Program
 
         // Both launcher flags are removed from the list, so they are never passed on to the app.
         var rollbackRequested    = argList.RemoveAll(a => a.Equals("--rollback",     StringComparison.OrdinalIgnoreCase)) > 0;
-        var updateNowRequested   = argList.RemoveAll(a => a.Equals("--update-now",   StringComparison.OrdinalIgnoreCase)) > 0;
+        var updateNowRequested   = argList.RemoveAll(a => a.Equals(UpdaterState.UpdateNowArg, StringComparison.OrdinalIgnoreCase)) > 0;
         // "--mode" belongs to the app, not us: when it is present the app did not start us
         // with no arguments, which is the only situation where asking is wanted.
         var openedFromIcon       = !argList.Any(a => a.Equals("--mode", StringComparison.OrdinalIgnoreCase));
