@@ -343,8 +343,8 @@ public class InstallForm : Form
             sha = _latestSha;
         }
         _install.Enabled = _cancel.Enabled = _link.Enabled = _version.Enabled = false;
-        foreach (var cb in new Control[] { _startMain, _startKiosk, _startSync, _site })
-            cb.Enabled = false;
+        foreach (var control in new Control[] { _startMain, _startKiosk, _startSync, _site })
+            control.Enabled = false;
         _bar.Visible = true;
         _bar.Style = ProgressBarStyle.Marquee;
         Headline("Downloading MyHotelApp...");
