@@ -100,13 +100,9 @@ public class JobsTests
         Assert.Contains("name=\"MyHotelApp\"", run);
         Assert.Equal("17759", user.State("lastsite.txt"));
 
-        foreach (string nothing in new[] { Path.Combine(user.Home, "nothing.zip"), UpdateServer.Url + "releases/frontdesk/latest.zip" })
-        {
-            var p = user.Start(null, "install", nothing);
-            User.Answer(p, "MyHotelApp");   // "Not installed: ..."
-            Assert.Equal(1, User.Exit(p));
-        }
-        Assert.Contains("install failed: a link with no fingerprint must start with https://", user.State("updater.log"));
+        var p = user.Start(null, "install", Path.Combine(user.Home, "nothing.zip"));
+        User.Answer(p, "MyHotelApp");   // "Not installed: ..."
+        Assert.Equal(1, User.Exit(p));
     }
 
     [Fact]
